@@ -138,7 +138,7 @@ public class MainForm : Form {
         };
         LinkLabel logs=new LinkLabel{Text="Open logs ↗",Left=210,Top=732,Width=130,Height=24,LinkColor=Muted,BackColor=Color.Transparent};Controls.Add(logs);
         logs.LinkClicked+=(s,e)=>{try{Directory.CreateDirectory(SessionLogs.Root);OpenLink(runDir ?? SessionLogs.Root);}catch(Exception ex){Event("Cannot open logs: "+ex.Message);}};
-        updateLink=new LinkLabel{Text="Checking for updates…",Left=475,Top=732,Width=475,Height=24,TextAlign=ContentAlignment.TopRight,LinkColor=Muted,BackColor=Color.Transparent};Controls.Add(updateLink);
+        updateLink=new LinkLabel{Text="Checking for updates…",Left=475,Top=732,Width=475,Height=24,LinkColor=Muted,BackColor=Color.Transparent};Controls.Add(updateLink);
         updateLink.LinkClicked+=async(s,e)=>{
             if(availableUpdate!=null){using(UpdateDialog d=new UpdateDialog(availableUpdate,null))d.ShowDialog(this);return;}
             await CheckUpdates();
