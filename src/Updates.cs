@@ -44,9 +44,8 @@ public static class Updates {
 
     // Read-only: the file must have the release's SHA-256 and be a ZIP holding the GUI and the engine.
     public static void VerifyPackage(GuiRelease release, string path) {
-        using (FileStream f = File.OpenRead(path)) using (SHA256 sha = SHA256.Create())
-            if (!BitConverter.ToString(sha.ComputeHash(f)).Replace("-", "").Equals(release.sha256, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("The package's SHA-256 does not match the release.");
+        if (!Sha256(path).Equals(release.sha256, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("The package's SHA-256 does not match the release.");
         ZipArchive zip;
         try { zip = ZipFile.OpenRead(path); } catch (InvalidDataException) { throw new InvalidDataException("The package is not a ZIP file."); }
         using (zip)
@@ -72,8 +71,11 @@ public static class Updates {
     public static GuiRelease Package(string path, params string[] names) {
         using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
             foreach (string n in names) using (StreamWriter w = new StreamWriter(zip.CreateEntry(n).Open())) w.Write(n);
-        using (FileStream f = File.OpenRead(path)) using (SHA256 sha = SHA256.Create())
-            return new GuiRelease { version = "1.0.11", url = "http://127.0.0.1/" + Path.GetFileName(path), sha256 = BitConverter.ToString(sha.ComputeHash(f)).Replace("-", "") };
+        return new GuiRelease { version = "1.0.11", url = "http://127.0.0.1/" + Path.GetFileName(path), sha256 = Sha256(path) };
+    }
+
+    static string Sha256(string path) {
+        using (FileStream f = File.OpenRead(path)) using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(f)).Replace("-", "");
     }
 }
 
