@@ -94,16 +94,19 @@ public class EarningsClient {
         int developer = MainForm.Fee(pool ?? "");
         bool known = developer == 1;
         double keep = (100 - developer) / 100.0 * (known ? (100 - data.PoolFee) / 100 : 1);
-        EarningsResult r = new EarningsResult { Coin = coin, Available = true, KnownPool = known, Coins = rate / data.Hashrate * data.Reward * 86400 / data.BlockSeconds };
-        r.Usd = r.Coins * data.Price * keep;
         string unit = coin == "MONERO" ? " kH/s" : coin == "PEARL" ? " GH/s" : " MH/s";
         StringBuilder b = new StringBuilder(coin + " at a session peak of " + F(rate) + unit + ", with data " + Math.Max(0, (now - data.Fetched).TotalMinutes).ToString("F0") + " min old.\r\n");
-        b.Append("Network " + F(data.Hashrate) + unit + " · reward " + F(data.Reward) + " every " + F(data.BlockSeconds) + " s · $" + F(data.Price) + "\r\n");
-        b.Append(coin + " a day: " + r.Coins.ToString("N6", CultureInfo.InvariantCulture) + " = $" + F(r.Coins * data.Price) + "\r\n");
+        // One chain's coins a day, with its two lines of details.
+        Func<string, string, double, double, double, double, double> perDay = (network, name, hashrate, reward, seconds, price) => {
+            double coins = rate / hashrate * reward * 86400 / seconds;
+            b.Append(network + F(hashrate) + unit + " · reward " + F(reward) + " every " + F(seconds) + " s · $" + F(price) + "\r\n");
+            b.Append(name + " a day: " + coins.ToString("N6", CultureInfo.InvariantCulture) + " = $" + F(coins * price) + "\r\n");
+            return coins;
+        };
+        EarningsResult r = new EarningsResult { Coin = coin, Available = true, KnownPool = known, Coins = perDay("Network ", coin, data.Hashrate, data.Reward, data.BlockSeconds, data.Price) };
+        r.Usd = r.Coins * data.Price * keep;
         if (merge && coin == "PEARL") {
-            r.Nock = rate / data.NockHashrate * data.NockReward * 86400 / data.NockBlockSeconds; r.Usd += r.Nock * data.NockPrice * keep;
-            b.Append("NOCK network " + F(data.NockHashrate) + unit + " · reward " + F(data.NockReward) + " every " + F(data.NockBlockSeconds) + " s · $" + F(data.NockPrice) + "\r\n");
-            b.Append("NOCK a day: " + r.Nock.ToString("N6", CultureInfo.InvariantCulture) + " = $" + F(r.Nock * data.NockPrice) + "\r\n");
+            r.Nock = perDay("NOCK network ", "NOCK", data.NockHashrate, data.NockReward, data.NockBlockSeconds, data.NockPrice); r.Usd += r.Nock * data.NockPrice * keep;
         }
         b.Append("Developer fee " + developer + "%" + (known ? " · PoolQuarenex pool fee " + F(data.PoolFee) + "%" : " · custom pool fee not included") + "\r\n");
         r.Details = b.Append("Estimate: " + r.Amount() + ", before electricity.").ToString();
