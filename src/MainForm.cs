@@ -202,19 +202,19 @@ public class MainForm : Form {
     }
 
     void ApplyTheme() {
-        bool monad=current!="PEARL";
-        Color accent=monad?Color.FromArgb(255,128,78):Color.FromArgb(99,230,226);
-        Color tabDark=monad?Color.FromArgb(35,29,27):Color.FromArgb(19,36,48);
-        Color fieldDark=monad?Color.FromArgb(25,22,22):Color.FromArgb(12,26,37);
-        BackColor=monad?Color.FromArgb(22,18,18):Color.FromArgb(8,19,29);
-        gradientTop=monad?Color.FromArgb(66,39,30):Color.FromArgb(20,57,72);
+        bool warm=current!="PEARL";
+        Color accent=warm?Color.FromArgb(255,128,78):Color.FromArgb(99,230,226);
+        Color tabDark=warm?Color.FromArgb(35,29,27):Color.FromArgb(19,36,48);
+        Color fieldDark=warm?Color.FromArgb(25,22,22):Color.FromArgb(12,26,37);
+        BackColor=warm?Color.FromArgb(22,18,18):Color.FromArgb(8,19,29);
+        gradientTop=warm?Color.FromArgb(66,39,30):Color.FromArgb(20,57,72);
         config.BackColor=right.BackColor=coinSwitch.BackColor=tabDark;chart.BackColor=tabDark;
         if(current=="MONERO"){accent=Color.FromArgb(255,153,51);gradientTop=Color.FromArgb(58,43,31);}
         speed.ForeColor=chart.Accent=accent;events.BackColor=BackColor;
         foreach(Panel p in fields){p.BackColor=fieldDark;foreach(Control c in p.Controls)c.BackColor=fieldDark;}
         foreach(SoftButton b in new[]{pearlTab,quantusTab,moneroTab}){bool selected=b.Text==current;b.Fill=selected?accent:tabDark;b.TextColor=selected?Color.FromArgb(20,23,25):Muted;b.Line=selected?accent:tabDark;b.AccessibleDescription=selected?"Selected mining network":"Switch mining network";b.Invalidate();}
         SoftButton startButton=(SoftButton)start;startButton.Fill=accent;startButton.TextColor=Color.FromArgb(20,23,25);startButton.Line=accent;
-        SoftButton stopButton=(SoftButton)stop;stopButton.Fill=tabDark;stopButton.Line=monad?Color.FromArgb(86,61,51):Color.FromArgb(48,79,93);
+        SoftButton stopButton=(SoftButton)stop;stopButton.Fill=tabDark;stopButton.Line=warm?Color.FromArgb(86,61,51):Color.FromArgb(48,79,93);
         Invalidate(true);
     }
 
