@@ -82,7 +82,7 @@ public class MainForm : Form {
     TrackBar workers;
     Label workerCount;
     int logicalCount;
-    Button start, stop;
+    SoftButton start, stop;
     Label status, speed, shares, fee, elapsed, engine;
     ListBox events;
     Spark chart;
@@ -193,7 +193,7 @@ public class MainForm : Form {
         LabelAt(config, name, 20, y, 395, 23, 10, Muted, false); Panel box = InputBox(config, 20, y + 24, 395);
         TextBox tb=new TextBox{Left=10,Top=7,Width=375,BackColor=Bg,ForeColor=Color.White,BorderStyle=BorderStyle.None,AccessibleName=name};box.Controls.Add(tb);return tb;
     }
-    Button ButtonAt(string text,int x,int y,int w,int h){SoftButton b=new SoftButton{Text=text,Left=x,Top=y,Width=w,Height=h,Font=new Font("Segoe UI",10,FontStyle.Bold)};Controls.Add(b);return b;}
+    SoftButton ButtonAt(string text,int x,int y,int w,int h){SoftButton b=new SoftButton{Text=text,Left=x,Top=y,Width=w,Height=h,Font=new Font("Segoe UI",10,FontStyle.Bold)};Controls.Add(b);return b;}
     void OpenLink(string url){try{Process.Start(new ProcessStartInfo(url){UseShellExecute=true});}catch(Exception e){Event("Could not open browser: "+e.Message);}}
     void ChangeCoin(string next){if(bridge!=null||next==current)return;SaveProfile();current=next;LoadProfile();Save();}
     protected override void OnPaintBackground(PaintEventArgs e) {
@@ -213,8 +213,8 @@ public class MainForm : Form {
         speed.ForeColor=chart.Accent=accent;events.BackColor=BackColor;
         foreach(Panel p in fields){p.BackColor=fieldDark;foreach(Control c in p.Controls)c.BackColor=fieldDark;}
         foreach(SoftButton b in new[]{pearlTab,quantusTab,moneroTab}){bool selected=b.Text==current;b.Fill=selected?accent:tabDark;b.TextColor=selected?Color.FromArgb(20,23,25):Muted;b.Line=selected?accent:tabDark;b.AccessibleDescription=selected?"Selected mining network":"Switch mining network";b.Invalidate();}
-        SoftButton startButton=(SoftButton)start;startButton.Fill=accent;startButton.TextColor=Color.FromArgb(20,23,25);startButton.Line=accent;
-        SoftButton stopButton=(SoftButton)stop;stopButton.Fill=tabDark;stopButton.Line=warm?Color.FromArgb(86,61,51):Color.FromArgb(48,79,93);
+        start.Fill=accent;start.TextColor=Color.FromArgb(20,23,25);start.Line=accent;
+        stop.Fill=tabDark;stop.Line=warm?Color.FromArgb(86,61,51):Color.FromArgb(48,79,93);
         Invalidate(true);
     }
 
