@@ -97,7 +97,7 @@ public class MainForm : Form {
 
     public MainForm(bool testMode = false) {
         testing = testMode;
-        Text = "Quarenex CPU Miner " + "1.0.10";
+        Text = "Quarenex CPU Miner " + Updates.Current;
         ClientSize = new Size(980, 765); MinimumSize = MaximumSize = Size; MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen; BackColor = Bg; ForeColor = Color.White;
         Font = new Font("Segoe UI", 10f); AutoScaleMode = AutoScaleMode.Dpi; DoubleBuffered = true;
@@ -113,7 +113,7 @@ public class MainForm : Form {
             }
         Label title = LabelAt(this, "M O U I L L A Y", 94, 22, 270, 30, 18, Color.White, true); title.Cursor = Cursors.Hand;
         title.Click += (s, e) => OpenLink("https://poolquarenex.example/");
-        Label version = LabelAt(this, "CPU MINER   /   VERSION " + "1.0.10", 96, 58, 280, 25, 9, Muted, false); version.Cursor = Cursors.Hand;
+        Label version = LabelAt(this, "CPU MINER   /   VERSION " + Updates.Current, 96, 58, 280, 25, 9, Muted, false); version.Cursor = Cursors.Hand;
         version.Click += (s, e) => OpenLink("https://poolquarenex.example/");
         coinSwitch = new SoftPanel { Left = 367, Top = 27, Width = 375, Height = 46, BackColor = Card, Radius = 23 };
         Controls.Add(coinSwitch);
@@ -131,7 +131,7 @@ public class MainForm : Form {
             using(Form f=new Form{Text="About Quarenex CPU Miner",Width=760,Height=600,StartPosition=FormStartPosition.CenterParent,Icon=Icon})
             using(Stream n=Assembly.GetExecutingAssembly().GetManifestResourceStream("Notices")){
                 using(StreamReader r=new StreamReader(n)){
-                f.Controls.Add(new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,Dock=DockStyle.Fill,Text="Quarenex CPU Miner GUI "+"1.0.10"+".0\r\nNative engines 1.0.3.\r\n\r\n"+r.ReadToEnd(),Font=new Font("Segoe UI",10)});
+                f.Controls.Add(new TextBox{Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,Dock=DockStyle.Fill,Text="Quarenex CPU Miner GUI "+Updates.Current+".0\r\nNative engines 1.0.3.\r\n\r\n"+r.ReadToEnd(),Font=new Font("Segoe UI",10)});
                 f.ShowDialog(this);
                 }
             }
@@ -218,7 +218,7 @@ public class MainForm : Form {
         Invalidate(true);
     }
 
-    async Task CheckUpdates(){if(checkingUpdate)return;checkingUpdate=true;updateLink.Text="Checking for updates…";try{GuiRelease release=await Task.Run(()=>Updates.Fetch());if(IsDisposed)return;availableUpdate=Updates.IsNewer(release)?release:null;updateLink.Text=availableUpdate==null?"GUI 1.0.10.0 · Up to date ↻":"GUI "+release.version+" available · Download ↗";}catch{if(!IsDisposed){availableUpdate=null;updateLink.Text="Update check unavailable · Retry ↻";}}finally{checkingUpdate=false;}}
+    async Task CheckUpdates(){if(checkingUpdate)return;checkingUpdate=true;updateLink.Text="Checking for updates…";try{GuiRelease release=await Task.Run(()=>Updates.Fetch());if(IsDisposed)return;availableUpdate=Updates.IsNewer(release)?release:null;updateLink.Text=availableUpdate==null?"GUI "+Updates.Current+".0 · Up to date ↻":"GUI "+release.version+" available · Download ↗";}catch{if(!IsDisposed){availableUpdate=null;updateLink.Text="Update check unavailable · Retry ↻";}}finally{checkingUpdate=false;}}
 
     Profile Profile() {
         if (current == "MONERO") return prefs.Monero;
