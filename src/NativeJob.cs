@@ -4,12 +4,12 @@ using System.Runtime.InteropServices;
  internal static class NativeJob
  {
     [StructLayout(LayoutKind.Sequential)] struct Basic { public long PerProcess; public long PerJob; public uint Flags; public UIntPtr Min; public UIntPtr Max; public uint Active; public UIntPtr Affinity; public uint Priority; public uint Scheduling; }
-    [StructLayout(LayoutKind.Sequential)] struct IO { public ulong A,B,C,D,E,F; }
+    [StructLayout(LayoutKind.Sequential)] struct IO { public ulong ReadOperations, WriteOperations, OtherOperations, ReadBytes, WriteBytes, OtherBytes; }
     [StructLayout(LayoutKind.Sequential)] struct Extended { public Basic Basic; public IO IO; public UIntPtr ProcessMem, JobMem, PeakProcess, PeakJob; }
-    [DllImport("kernel32.dll", CharSet=CharSet.Unicode)] static extern IntPtr CreateJobObject(IntPtr a, string n);
-    [DllImport("kernel32.dll")] static extern bool SetInformationJobObject(IntPtr j, int c, ref Extended e, uint s);
-    [DllImport("kernel32.dll")] public static extern bool AssignProcessToJobObject(IntPtr j, IntPtr p);
-    [DllImport("kernel32.dll")] public static extern bool CloseHandle(IntPtr h);
+    [DllImport("kernel32.dll", CharSet=CharSet.Unicode)] static extern IntPtr CreateJobObject(IntPtr attributes, string name);
+    [DllImport("kernel32.dll")] static extern bool SetInformationJobObject(IntPtr job, int infoClass, ref Extended info, uint size);
+    [DllImport("kernel32.dll")] public static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
+    [DllImport("kernel32.dll")] public static extern bool CloseHandle(IntPtr handle);
     public static IntPtr Create()
     {
         IntPtr j = CreateJobObject(IntPtr.Zero,null);
