@@ -384,8 +384,8 @@ public class MainForm : Form {
     [STAThread]
     public static int Main(string[] args) {
         if (args.Length > 1 && args[0] == "--bridge") {
-            string parent=new StreamReader(Console.OpenStandardInput(),Encoding.UTF8,true).ReadLine();
-            if(parent!="RUN"){Console.Error.WriteLine("Engine error: startup signal unavailable.");return 2;}
+            string signal=new StreamReader(Console.OpenStandardInput(),Encoding.UTF8,true).ReadLine();
+            if(signal!="RUN"){Console.Error.WriteLine("Engine error: startup signal unavailable.");return 2;}
             try {
                 Process p = new Process { StartInfo = new ProcessStartInfo(args[1],
                         args.Length==4 && args[2]=="--encoded" ? Encoding.UTF8.GetString(Convert.FromBase64String(args[3])) : string.Join(" ", args.Skip(2).Select(Quote).ToArray()))
