@@ -8,7 +8,7 @@ public static class SessionLogs {
     public static string Create(string coin) {
         string dir = Path.GetFullPath(Path.Combine(Root, coin + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff")));
         Directory.CreateDirectory(dir);
-        return dir.TrimEnd(Path.DirectorySeparatorChar);
+        return dir;
     }
 
     public static void Append(string dir, string text) {
